@@ -1,0 +1,81 @@
+using System;
+
+namespace sealClient.pojo
+{
+    class SignRulePosEntity
+    {
+
+		private int PageNumber;
+
+		private double Left;
+
+		private double Top;
+
+
+		private int SealType;
+
+		private String SealData;
+
+		private String SealName;
+
+		private String SealBase64;
+
+		private String LoginId;
+
+		private String SealForm;
+		public String sealForm
+		{
+			get { return SealForm; }
+			set { SealForm = value; }
+		}
+
+		public int pageNumber
+		{
+			get { return PageNumber; }
+			set { PageNumber = value; }
+		}
+
+		public double left
+		{
+			get { return Left; }
+			set { Left = value; }
+		}
+
+		public double top
+		{
+			get { return Top; }
+			set { Top = value; }
+		}
+
+		public int sealType
+		{
+			get { return SealType; }
+			set { SealType = value; }
+		}
+
+		public String sealData
+		{
+			get { return SealData; }
+			set { SealData = value; }
+		}
+
+		public String sealName
+		{
+			get { return SealName; }
+			set { SealName = value; }
+		}
+
+		public String sealBase64
+		{
+			get { return SealBase64; }
+			set { SealBase64 = value; }
+		}
+
+		public String loginId
+		{
+			get { return LoginId; }
+			set { LoginId = value; }
+		}
+
+	}
+}

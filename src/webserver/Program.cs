@@ -66,6 +66,7 @@ namespace webserver
            
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            Application.ThreadException += Application_ThreadException;
             Application.Run(new MainForm());
         }
 

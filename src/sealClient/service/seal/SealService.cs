@@ -178,6 +178,7 @@ namespace sealClient.service.seal
 
         public static List<string> SignSealPosEx(string fileId, SignRulePosEntity rule, int signMode)
         {
+            CheckPages(FileService.GetFileObj(fileId), rule.pageNumber, rule.pageNumber);
             return new List<string> { PlaceSeal(fileId, rule.pageNumber, rule.left, rule.top, rule.sealData, rule.sealBase64, rule.loginId, signMode) };
         }
 
@@ -261,12 +262,11 @@ namespace sealClient.service.seal
         }
 
         /// <summary>
-        /// 在一页上放一个印章。signMode：0 UKey 签章，1 测试盖章（只放图片），2 放图片并等待外部签名
+        /// 在一页上放一个印章（页码已检查）。signMode：0 UKey 签章，1 测试盖章（只放图片），2 放图片并等待外部签名
         /// </summary>
         private static string PlaceSeal(string fileId, int page, double left, double top, string sealData, string sealBase64, string loginId, int signMode)
         {
             int nObjID = FileService.GetFileObj(fileId);
-            CheckPages(nObjID, page, page);
             int width = hwPostil.GetPageWidth(nObjID, page);
             int height = hwPostil.GetPageHeight(nObjID, page);
             int x = (int)(left * width);

@@ -3,6 +3,7 @@ using sealClient.utils;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 using static sealClient.Tests.ServiceFixture;
@@ -99,6 +100,9 @@ namespace sealClient.Tests
             Assert.Equal(new[] { "2", "1,2,3", "1,2,3", "2,3", "2", "1,2,3", "1,2,3" },
                 placed.Select(r => string.Join(",", r["data"].Select(n => (string)verified[(string)n].Single()["page"]))));
             Assert.All(verified.SelectMany(s => s), s => Assert.Equal("示例科技有限公司|1", s["signer"] + "|" + s["valid"]));
+            // a straddle seal shows another part of itself on each page: its x differs from page to page
+            string saved = Saved(fileId);
+            Assert.Equal(3, placed[2]["data"].Select(n => Regex.Match(saved, Regex.Escape("|" + n + "|") + @"\d+\|(\d+)\|").Groups[1].Value).Distinct().Count());
         }
 
         [Fact]

@@ -197,16 +197,16 @@ namespace sealClient.service.seal
         }
 
         /// <summary>
-        /// 骑缝章：startPage 到 endPage 每页右边缘放一部分印章，heightPercent 为页面高度的百分比
+        /// 骑缝章：印章按页数等分，startPage 到 endPage 依次在页面右边缘露出其中一份，heightPercent 为页面高度的百分比
         /// </summary>
         public static List<string> SignSealQfEx(string fileId, SignRuleQfEntity rule, int signMode)
         {
             CheckPages(FileService.GetFileObj(fileId), rule.startPage, rule.endPage);
-            double left = 1 - SEAL_MM / 210 / (rule.endPage - rule.startPage + 1);
+            double slice = SEAL_MM / 210 / (rule.endPage - rule.startPage + 1);
             List<string> names = new List<string>();
             for (int page = rule.startPage; page <= rule.endPage; page++)
             {
-                names.Add(PlaceSeal(fileId, page, left, rule.heightPercent / 100, rule.sealData, rule.sealBase64, rule.loginId, signMode));
+                names.Add(PlaceSeal(fileId, page, 1 - slice * (page - rule.startPage + 1), rule.heightPercent / 100, rule.sealData, rule.sealBase64, rule.loginId, signMode));
             }
             return names;
         }

@@ -387,7 +387,7 @@ namespace sealClient
             if (ret == 1)
             {
                 string certTree = pcresult.ToString();
-                if (string.IsNullOrEmpty(certTree) || certTree.IndexOf("RetCode=0") > 0)
+                if (string.IsNullOrEmpty(certTree) || certTree.IndexOf("RetCode=0") >= 0)
                 {
                     return certTree;
                 }

@@ -20,6 +20,8 @@ namespace sealClient.Tests
         public void LoadFileOpensLocalAndHttpDocumentsAndFailsOnAMissingOne()
         {
             Assert.Equal(3, (int)PostJson("/seal/file/loadFile", new { filePath = NewFile() })["data"]["pageCount"]);
+            // a fileId with a folder in it: the copy still goes into the temp folder
+            Assert.Equal(3, (int)PostJson("/seal/file/loadFile", new { filePath = NewFile(), fileId = "contracts/HT-001" })["data"]["pageCount"]);
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:18095/");
             listener.Start();
@@ -81,12 +83,18 @@ namespace sealClient.Tests
         [Fact]
         public void OpenFileStoresTheUploadInTheTempFolder()
         {
-            using (var client = new WebClient())
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
                 JObject result = JObject.Parse(Encoding.UTF8.GetString(client.UploadFile(Base + "/seal/upload/openFile", NewFile())));
                 string path = (string)result["data"];
                 Assert.StartsWith(Path.Combine(Application.StartupPath, "webapp\\temp"), path);
                 Assert.Equal(Text, File.ReadAllText(path));
+                // a browser that sends the file's full path as its name: the file is still stored in the temp folder
+                string source = NewFile("原件");
+                client.Headers[HttpRequestHeader.ContentType] = "multipart/form-data; boundary=b";
+                result = JObject.Parse(client.UploadString(Base + "/seal/upload/openFile", "--b\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + source + "\"\r\n\r\n" + Text + "\r\n--b--\r\n"));
+                Assert.Equal(Path.Combine(Application.StartupPath, "webapp\\temp", Path.GetFileName(source)), (string)result["data"]);
+                Assert.Equal("原件", File.ReadAllText(source));
             }
         }
     }

@@ -54,7 +54,7 @@ namespace sealClient.Modules
                 String fileUri = null;
                 foreach (var postedFile in Request.Files)
                 {
-                    var openPath = Path.Combine(path, postedFile.Name);
+                    var openPath = Path.Combine(path, Path.GetFileName(postedFile.Name));
                     using (var fileStream = new FileStream(openPath, FileMode.Create))
                     {
                         postedFile.Value.CopyTo(fileStream);
@@ -113,11 +113,12 @@ namespace sealClient.Modules
             };
 
 
+            Before.AddItemToEndOfPipeline(Util.RefuseOrigin);
             After.AddItemToEndOfPipeline((ctx) =>
             {
 
                 ctx.Response
-                       .WithHeader("Access-Control-Allow-Origin", "*")
+                       .WithHeader("Access-Control-Allow-Origin", Util.AllowOrigin(ctx))
                        .WithHeader("Access-Control-Allow-Credentials", "true")
                        .WithHeader("Access-Control-Allow-Methods", "*")
                        .WithHeader("Access-Control-Max-Age", "3600")

@@ -43,7 +43,7 @@ namespace sealClient.service.seal
             }
             bool isUrl = filePath.StartsWith("http://") || filePath.StartsWith("https://");
             Directory.CreateDirectory(TempPath);
-            string tempFile = Path.Combine(TempPath, fileId + Path.GetExtension(isUrl ? new Uri(filePath).AbsolutePath : filePath));
+            string tempFile = Path.Combine(TempPath, Path.GetFileName(fileId) + Path.GetExtension(isUrl ? new Uri(filePath).AbsolutePath : filePath));
             try
             {
                 if (isUrl)

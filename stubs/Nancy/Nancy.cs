@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Nancy
@@ -13,6 +14,7 @@ namespace Nancy
         public string ModulePath { get; }
         public RouteBuilder Get { get; } = new RouteBuilder("GET");
         public RouteBuilder Post { get; } = new RouteBuilder("POST");
+        public BeforePipeline Before { get; } = new BeforePipeline();
         public AfterPipeline After { get; } = new AfterPipeline();
         public Request Request { get; set; }
     }
@@ -30,6 +32,16 @@ namespace Nancy
         }
     }
 
+    public class BeforePipeline
+    {
+        private readonly List<Func<NancyContext, Response>> items = new List<Func<NancyContext, Response>>();
+
+        public void AddItemToEndOfPipeline(Func<NancyContext, Response> item) => items.Add(item);
+
+        /// <summary>the first response a hook answers, or null to run the route</summary>
+        internal Response Invoke(NancyContext context) => items.Select(item => item(context)).FirstOrDefault(response => response != null);
+    }
+
     public class AfterPipeline
     {
         private readonly List<Action<NancyContext>> items = new List<Action<NancyContext>>();
@@ -41,6 +53,7 @@ namespace Nancy
 
     public class NancyContext
     {
+        public Request Request { get; set; }
         public Response Response { get; set; }
     }
 
@@ -57,8 +70,15 @@ namespace Nancy
             return this;
         }
 
+        public static implicit operator Response(HttpStatusCode statusCode) => Text((int)statusCode, "");
+
         internal static Response Text(int statusCode, string text) =>
             new Response { StatusCode = statusCode, ContentType = "text/plain; charset=utf-8", Contents = Encoding.UTF8.GetBytes(text ?? "") };
+    }
+
+    public enum HttpStatusCode
+    {
+        Forbidden = 403
     }
 }
 

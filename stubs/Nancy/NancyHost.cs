@@ -14,7 +14,8 @@ namespace Nancy.Hosting.Self
     public class NancyHost
     {
         private readonly Uri[] baseUris;
-        private readonly Dictionary<string, Tuple<NancyModule, Func<dynamic, dynamic>>> routes = new Dictionary<string, Tuple<NancyModule, Func<dynamic, dynamic>>>(StringComparer.OrdinalIgnoreCase);
+        /** "METHOD /path" -> the module type, and the method and path its constructor registers the route under */
+        private readonly Dictionary<string, Tuple<Type, string, string>> routes = new Dictionary<string, Tuple<Type, string, string>>(StringComparer.OrdinalIgnoreCase);
         private HttpListener listener;
         private Thread thread;
         private volatile bool stopping;
@@ -30,7 +31,7 @@ namespace Nancy.Hosting.Self
                 {
                     foreach (var route in builder.Routes)
                     {
-                        routes[builder.Method + " " + Normalize(module.ModulePath + "/" + route.Key)] = Tuple.Create(module, route.Value);
+                        routes[builder.Method + " " + Normalize(module.ModulePath + "/" + route.Key)] = Tuple.Create(type, builder.Method, route.Key);
                     }
                 }
             }
@@ -98,10 +99,15 @@ namespace Nancy.Hosting.Self
             {
                 var body = new MemoryStream();
                 request.InputStream.CopyTo(body);
-                route.Item1.Request = new Request(request.Headers, request.RawUrl, body.ToArray());
-                object result = route.Item2(new DynamicDictionary());
-                var context = new NancyContext { Response = result as Response ?? Response.Text(200, result?.ToString()) };
-                route.Item1.After.Invoke(context);
+                var module = (NancyModule)Activator.CreateInstance(route.Item1); // as in Nancy, a new module for each request
+                var context = new NancyContext { Request = module.Request = new Request(request.Headers, request.RawUrl, body.ToArray()) };
+                context.Response = module.Before.Invoke(context);
+                if (context.Response == null)
+                {
+                    object result = (route.Item2 == "GET" ? module.Get : module.Post).Routes[route.Item3](new DynamicDictionary());
+                    context.Response = result as Response ?? Response.Text(200, result?.ToString());
+                }
+                module.After.Invoke(context);
                 return context.Response;
             }
             catch (Exception e)

@@ -14,7 +14,7 @@ namespace sealClient.Modules
     public class HomeModule : NancyModule
     {
         /** seal-auth返回的token */
-        private string token;
+        private static string token;
         /** 日志对象 */
         private ILogger log = LogManager.GetCurrentClassLogger();
 

@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using System.Linq;
 using System.Net;
 using Xunit;
 using static sealClient.Tests.ServiceFixture;
@@ -72,7 +73,22 @@ namespace sealClient.Tests
             JObject result = PostJson("/seal/httpPost", new { url = AuthServer + "/auth/getToken", @params = new { appKey = "sealclient-app", appSecret = "sealclient-secret" } });
             Assert.Equal(0, (int)result["code"]);
             Assert.NotEmpty((string)result["data"]["data"]["token"]);
-            Assert.NotEqual(0, (int)PostJson("/seal/httpPost", new { url = "http://127.0.0.1:1/auth/getToken", @params = new { } })["code"]);
+            Assert.StartsWith("不允许转发的地址", (string)PostJson("/seal/httpPost", new { url = "http://127.0.0.1:18095/auth/getToken", @params = new { } })["msg"]);
+        }
+
+        [Fact]
+        public void PagesFromOtherOriginsAreRefused()
+        {
+            string[] gets = { "/seal/version", "/seal/seal/certInfo", "/seal/file/print?fileId=x" }, posts = { "/seal/outline/getOutlineList", "/seal/upload/saveLocal" };
+            foreach (string path in gets.Concat(posts))
+            {
+                using (var client = new WebClient())
+                {
+                    client.Headers["Origin"] = "http://other.example";
+                    var e = Assert.Throws<WebException>(() => posts.Contains(path) ? client.UploadString(Base + path, "{}") : client.DownloadString(Base + path));
+                    Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)e.Response).StatusCode);
+                }
+            }
         }
 
         [Fact]

@@ -29,6 +29,8 @@ namespace sealClient.Tests
         public static readonly string Ukey = Path.Combine(Root, "stubs", "hwpostil", "ukey", "HWKEY0001");
         public static readonly string Base = "http://localhost:" + Util.GetConfigValue("port");
         public static readonly string AuthServer = Util.GetConfigValue("authServer");
+        /** the origin of the web pages allowed to call the service */
+        public static readonly string Origin = Util.GetConfigValue("allowOrigins").Split(',')[0];
         /** a three-page document: pages split at form feeds */
         public const string Text = "合同编号 HT-001\n甲方：示例科技有限公司\f第二页 签字页\n乙方：张三\f第三页\n附件：合同清单\n";
         public readonly string FirstSealList, FirstCurSeal;
@@ -81,8 +83,9 @@ namespace sealClient.Tests
         {
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
+                client.Headers["Origin"] = Origin;
                 string answer = client.DownloadString(Base + path);
-                Assert.Equal("*", client.ResponseHeaders["Access-Control-Allow-Origin"]);
+                Assert.Equal(Origin, client.ResponseHeaders["Access-Control-Allow-Origin"]);
                 return answer;
             }
         }
@@ -91,9 +94,10 @@ namespace sealClient.Tests
         {
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
+                client.Headers["Origin"] = Origin;
                 client.Headers[HttpRequestHeader.ContentType] = contentType;
                 string answer = client.UploadString(Base + path, body);
-                Assert.Equal("*", client.ResponseHeaders["Access-Control-Allow-Origin"]);
+                Assert.Equal(Origin, client.ResponseHeaders["Access-Control-Allow-Origin"]);
                 return answer;
             }
         }

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using sealClient.control.result;
 using sealClient.exception;
 using sealClient.service.seal;
+using sealClient.utils;
 using System;
 
 namespace sealClient.Modules
@@ -86,7 +87,8 @@ namespace sealClient.Modules
                     return CustomResult.failed(4000, e.Message);
                 }
             };
-            After.AddItemToEndOfPipeline((ctx) => ctx.Response.WithHeader("Access-Control-Allow-Origin", "*")
+            Before.AddItemToEndOfPipeline(Util.RefuseOrigin);
+            After.AddItemToEndOfPipeline((ctx) => ctx.Response.WithHeader("Access-Control-Allow-Origin", Util.AllowOrigin(ctx))
                    .WithHeader("Access-Control-Allow-Credentials", "true")
                    .WithHeader("Access-Control-Allow-Methods", "*")
                    .WithHeader("Access-Control-Max-Age", "3600")

@@ -220,6 +220,11 @@ namespace sealClient.Modules
                     string reqBody = Request.Body.AsString();
                     JObject jo = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(reqBody);
                     string url = jo.Property("url") == null ? null : jo["url"].ToString();
+                    //只转发到配置的印章平台（authServer、sealServer）
+                    if (!Util.IsPlatformUrl(url))
+                    {
+                        throw new BusinessException("不允许转发的地址：" + url);
+                    }
                     RestSharp.RestClient client = new RestSharp.RestClient(url);
 
                     RestSharp.RestRequest request = new RestSharp.RestRequest(RestSharp.Method.POST);
@@ -332,10 +337,11 @@ namespace sealClient.Modules
                     return CustomResult.failed(4000, e.Message);
                 }
               };
+            Before.AddItemToEndOfPipeline(Util.RefuseOrigin);
             After.AddItemToEndOfPipeline(ctx =>
             {
                 log.Info("HomeModule 跨域。。。。");
-                ctx.Response.WithHeader("Access-Control-Allow-Origin", "*")
+                ctx.Response.WithHeader("Access-Control-Allow-Origin", Util.AllowOrigin(ctx))
                             .WithHeader("Access-Control-Allow-Credentials", "true")
                             .WithHeader("Access-Control-Allow-Methods", "*")
                             .WithHeader("Access-Control-Max-Age", "3600")

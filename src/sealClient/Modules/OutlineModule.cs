@@ -44,11 +44,12 @@ namespace sealClient.Modules
             };
 
 
+            Before.AddItemToEndOfPipeline(Util.RefuseOrigin);
             After.AddItemToEndOfPipeline((ctx) =>
             {
 
                 ctx.Response
-                       .WithHeader("Access-Control-Allow-Origin", "*")
+                       .WithHeader("Access-Control-Allow-Origin", Util.AllowOrigin(ctx))
                        .WithHeader("Access-Control-Allow-Credentials", "true")
                        .WithHeader("Access-Control-Allow-Methods", "*")
                        .WithHeader("Access-Control-Max-Age", "3600")

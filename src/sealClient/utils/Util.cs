@@ -1,3 +1,4 @@
+using Nancy;
 using System;
 using System.Configuration;
 
@@ -11,6 +12,33 @@ namespace sealClient.utils
         public static string GetConfigValue(string key)
         {
             return ConfigurationManager.AppSettings[key];
+        }
+
+        /// <summary>
+        /// 跨域：请求的来源（Origin）在 allowOrigins 配置（逗号分隔）中时返回它，否则返回 "null"
+        /// </summary>
+        public static string AllowOrigin(NancyContext ctx)
+        {
+            string origin = ctx.Request.Headers["Origin"];
+            return Array.IndexOf(GetConfigValue("allowOrigins").Split(','), origin) >= 0 ? origin : "null";
+        }
+
+        /// <summary>
+        /// 拒绝来源不在 allowOrigins 配置中的网页的调用；不带 Origin 的调用（非网页）照常处理
+        /// </summary>
+        public static Response RefuseOrigin(NancyContext ctx)
+        {
+            return ctx.Request.Headers["Origin"] == "" || AllowOrigin(ctx) != "null" ? null : (Response)HttpStatusCode.Forbidden;
+        }
+
+        /// <summary>
+        /// 地址是否属于配置的印章平台（authServer 或 sealServer，比较协议、主机和端口）
+        /// </summary>
+        public static bool IsPlatformUrl(string url)
+        {
+            Uri uri;
+            return Uri.TryCreate(url, UriKind.Absolute, out uri) && Array.Exists(new[] { "authServer", "sealServer" },
+                key => new Uri(GetConfigValue(key)).GetLeftPart(UriPartial.Authority) == uri.GetLeftPart(UriPartial.Authority));
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace sealClient.utils
         public static string AllowOrigin(NancyContext ctx)
         {
             string origin = ctx.Request.Headers["Origin"];
-            return Array.IndexOf(GetConfigValue("allowOrigins").Split(','), origin) >= 0 ? origin : "null";
+            return IsAllowedOrigin(origin) ? origin : "null";
         }
 
         /// <summary>
@@ -28,7 +28,13 @@ namespace sealClient.utils
         /// </summary>
         public static Response RefuseOrigin(NancyContext ctx)
         {
-            return ctx.Request.Headers["Origin"] == "" || AllowOrigin(ctx) != "null" ? null : (Response)HttpStatusCode.Forbidden;
+            string origin = ctx.Request.Headers["Origin"];
+            return origin == "" || IsAllowedOrigin(origin) ? null : (Response)HttpStatusCode.Forbidden;
+        }
+
+        private static bool IsAllowedOrigin(string origin)
+        {
+            return Array.IndexOf(GetConfigValue("allowOrigins").Split(','), origin) >= 0;
         }
 
         /// <summary>

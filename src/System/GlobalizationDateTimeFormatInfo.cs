@@ -1,4 +1,0 @@
-namespace System {
-    class GlobalizationDateTimeFormatInfo {
-    }
-}

@@ -29,9 +29,9 @@ namespace webserver
                     return;
                 }
             }
-            string loalFlag = Util.GetConfigValue("loalServer");
+            string localFlag = Util.GetConfigValue("loalServer");
 
-            if (string.IsNullOrEmpty(loalFlag) || !"true".Equals(loalFlag))
+            if (string.IsNullOrEmpty(localFlag) || !"true".Equals(localFlag))
             {
                 //异步执行启动
                 //系统启动执行自动升级

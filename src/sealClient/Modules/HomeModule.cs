@@ -86,8 +86,8 @@ namespace sealClient.Modules
                     int resultState = 0;
                     if ("@::ukey::@".Equals(password))
                     {
-                        string returnNum = Util.GetConfigValue("loalServer");
-                        if ("true".Equals(returnNum))
+                        string localFlag = Util.GetConfigValue("loalServer");
+                        if ("true".Equals(localFlag))
                         {
                             resultState = 1;
                         }
@@ -106,7 +106,7 @@ namespace sealClient.Modules
                             if (string.IsNullOrEmpty(sysmCode))
                             {
                                 //取默认系统编号
-                                sysmCode = Util.GetConfigValue("default_system"); ;
+                                sysmCode = Util.GetConfigValue("default_system");
                             }
                             reqBodyJSON.Add("system", sysmCode);
                             resultState = QRCodeService.checkUkeyUser(reqBodyJSON);

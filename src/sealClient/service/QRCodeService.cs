@@ -365,8 +365,8 @@ namespace sealClient.service
                         ms = info.Value<long>("grantTime");
                     }
 
-                    long now = ms + info.Value<long>("grantVal") * 1000;
-                    se.overTime = now;
+                    long overTime = ms + info.Value<long>("grantVal") * 1000;
+                    se.overTime = overTime;
                     log.Info("设置签署授权过期：{}", se.overTime);
                     se.remainder = 0;
                 }

@@ -52,15 +52,15 @@ namespace sealClient
 
         public int AddSeal(int nObjID, String sealName, int pageIndex, int x, int y, string pfxpath, String psw, string sealPath)
         {
-            int width = InternalCmd(300025, nObjID, (pageIndex).ToString(), "", null);
-            int height = InternalCmd(300026, nObjID, (pageIndex).ToString(), "", null);
+            int width = InternalCmd(300025, nObjID, pageIndex.ToString(), "", null);
+            int height = InternalCmd(300026, nObjID, pageIndex.ToString(), "", null);
             if (width <= 0 || height <= 0)
             {
                 return -1;
             }
 
-            x = (int)((float)x / (float)width * 1889.764);
-            y = (int)((float)y / (float)height * 1889.764);
+            x = (int)((float)x / width * 1889.764);
+            y = (int)((float)y / height * 1889.764);
             StringBuilder posInfo = new StringBuilder();
             posInfo.Append("AUTO_ADD_SEAL_FROM_PATH:" + sealName);
             if (sealPath.Equals(""))
@@ -103,15 +103,15 @@ namespace sealClient
 
         public int InsertPicture(int nObjID, String picValue, int nPageIndex, int nLeft, int nTop, int nZoom)
         {
-            int width = InternalCmd(300025, nObjID, (nPageIndex).ToString(), "", null);
-            int height = InternalCmd(300026, nObjID, (nPageIndex).ToString(), "", null);
+            int width = InternalCmd(300025, nObjID, nPageIndex.ToString(), "", null);
+            int height = InternalCmd(300026, nObjID, nPageIndex.ToString(), "", null);
             if (width <= 0 || height <= 0)
             {
                 return -1;
             }
 
-            nLeft = (int)((float)nLeft / (float)width * 1889.764);
-            nTop = (int)((float)nTop / (float)height * 1889.764);
+            nLeft = (int)((float)nLeft / width * 1889.764);
+            nTop = (int)((float)nTop / height * 1889.764);
             StringBuilder posInfo = new StringBuilder();
             posInfo.Append((nLeft * 50000) + nTop);
             return InternalCmd(300015, nObjID, picValue, (nPageIndex * 1000 + nZoom).ToString(), posInfo);
@@ -121,7 +121,7 @@ namespace sealClient
         {
             log.Debug("GetPageImg@Start nObjID={},nPageIndex={},imgType={},savePath={},nZoom={}", nObjID, nPageIndex, imgType, savePath, nZoom);
             StringBuilder posInfo = new StringBuilder();
-            int width = (int)(nZoom / 100d * InternalCmd(300025, nObjID, (nPageIndex).ToString(), "", null));
+            int width = (int)(nZoom / 100d * InternalCmd(300025, nObjID, nPageIndex.ToString(), "", null));
             posInfo.Append((nPageIndex * 10000) + width);
             return InternalCmd(300016, nObjID, savePath, imgType, posInfo);
         }
@@ -130,7 +130,7 @@ namespace sealClient
         {
             if (nZoom > 0)
             {
-                nZoom = (nZoom * InternalCmd(300025, nObjID, (nPageIndex).ToString(), "", null) + 50) / 100;
+                nZoom = (nZoom * InternalCmd(300025, nObjID, nPageIndex.ToString(), "", null) + 50) / 100;
             }
             StringBuilder data = new StringBuilder(1024 * 1024);
             StringBuilder posInfo = new StringBuilder();
@@ -141,16 +141,16 @@ namespace sealClient
 
         public int InsertText(int nObjID, int nPageIndex, int x, int y, int w, int h, String text, String name, String fontName, int fontSize, int align)
         {
-            int width = InternalCmd(300025, nObjID, (nPageIndex).ToString(), "", null);
-            int height = InternalCmd(300026, nObjID, (nPageIndex).ToString(), "", null);
+            int width = InternalCmd(300025, nObjID, nPageIndex.ToString(), "", null);
+            int height = InternalCmd(300026, nObjID, nPageIndex.ToString(), "", null);
             if (width <= 0 || height <= 0)
             {
                 return -1;
             }
-            x = (int)((float)x / (float)width * 1889.764);
-            y = (int)((float)y / (float)height * 1889.764);
-            w = (int)((float)w / (float)width * 1889.764);
-            h = (int)((float)h / (float)height * 1889.764);
+            x = (int)((float)x / width * 1889.764);
+            y = (int)((float)y / height * 1889.764);
+            w = (int)((float)w / width * 1889.764);
+            h = (int)((float)h / height * 1889.764);
             int ret = InternalCmd(300027, nObjID, name,
                  "3;" + nPageIndex.ToString() + ";" + x.ToString() + ";" + y.ToString() + ";" + w.ToString() + ";" + h.ToString(), null);
             InternalCmd(300008, nObjID, name, ":PROP:FACENAME:" + fontName, null);
@@ -202,16 +202,16 @@ namespace sealClient
 
         public int MergerSignData(int nObjID, String name, String signdata, int nPageIndex, int x, int y, int w, int h)
         {
-            int width = InternalCmd(300025, nObjID, (nPageIndex).ToString(), "", null);
-            int height = InternalCmd(300026, nObjID, (nPageIndex).ToString(), "", null);
+            int width = InternalCmd(300025, nObjID, nPageIndex.ToString(), "", null);
+            int height = InternalCmd(300026, nObjID, nPageIndex.ToString(), "", null);
             if (width <= 0 || height <= 0)
             {
                 return -1;
             }
-            x = (int)((float)x / (float)width * 1889.764);
-            y = (int)((float)y / (float)height * 1889.764);
-            w = (int)((float)w / (float)width * 1889.764);
-            h = (int)((float)h / (float)height * 1889.764);
+            x = (int)((float)x / width * 1889.764);
+            y = (int)((float)y / height * 1889.764);
+            w = (int)((float)w / width * 1889.764);
+            h = (int)((float)h / height * 1889.764);
             int ret = InternalCmd(300027, nObjID, "SIGN_" + name,
                  "2;" + nPageIndex.ToString() + ";" + x.ToString() + ";" + y.ToString() + ";" + w.ToString() + ";" + h.ToString(), null);
             StringBuilder posInfo = new StringBuilder();

@@ -365,8 +365,7 @@ namespace sealClient.service
                         ms = info.Value<long>("grantTime");
                     }
 
-                    long overTime = ms + info.Value<long>("grantVal") * 1000;
-                    se.overTime = overTime;
+                    se.overTime = ms + info.Value<long>("grantVal") * 1000;
                     log.Info("设置签署授权过期：{}", se.overTime);
                     se.remainder = 0;
                 }
